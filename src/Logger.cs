@@ -103,7 +103,7 @@ namespace Symenex.Logging
                     //
                     //  Look for configuration in Unity container
                     //
-                    if (Microsoft.Practices.EnterpriseLibrary.Common.Configuration.EnterpriseLibraryContainer.Current.GetAllInstances<LogWriter>().Count() > 0)
+                    if (Microsoft.Practices.EnterpriseLibrary.Common.Configuration.EnterpriseLibraryContainer.Current.GetAllInstances<Microsoft.Practices.EnterpriseLibrary.Logging.LogWriter>().Count() > 0)
                     {
                         // A container registration takes precedence over all configuration files.
                         _logWriter = Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Writer;
