@@ -40,11 +40,12 @@ namespace Microsoft.Practices.EnterpriseLibrary.Common.Configuration
         public IEnumerable<T> GetAllInstances<T>()
         {
             Assembly entry = Assembly.GetEntryAssembly();
-            if (typeof(T) == typeof(LogWriter) && entry != null && File.Exists(entry.Location + ".config"))
+            string path = entry == null ? null : entry.Location + ".config";
+            if (typeof(T) == typeof(LogWriter) && File.Exists(path))
             {
                 try
                 {
-                    return new[] { (T)(object)new LogWriterFactory(new FileConfigurationSource(entry.Location + ".config")).Create() };
+                    return new[] { (T)(object)new LogWriterFactory(new FileConfigurationSource(path)).Create() };
                 }
                 catch (Exception)
                 {

@@ -80,19 +80,19 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
     }
 
     /// <summary>
-    /// A category source: entries whose severity passes Level go to its listeners.
+    /// A category source: entries whose severity passes its switch go to its listeners.
     /// </summary>
     public class LogSource
     {
         public LogSource(string name, SourceLevels level, IList<LogListener> listeners)
         {
             Name = name;
-            Level = level;
+            Switch = new SourceSwitch(name) { Level = level };
             Listeners = listeners;
         }
 
         public string Name { get; }
-        public SourceLevels Level { get; }
+        public SourceSwitch Switch { get; }
         public IList<LogListener> Listeners { get; }
     }
 
@@ -206,13 +206,13 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
             IEnumerable<LogListener> listeners = (names.Count > 0 ? names : new List<string> { _defaultCategory })
                 .Where(name => name != null && TraceSources.ContainsKey(name))
                 .Select(name => TraceSources[name])
-                .Where(source => new SourceSwitch(source.Name) { Level = source.Level }.ShouldTrace(severity))
+                .Where(source => source.Switch.ShouldTrace(severity))
                 .SelectMany(source => source.Listeners)
                 .Distinct();
 
             IEnumerable<string> items = (properties ?? new Dictionary<string, object>()).Select(p => p.Key + "=" + p.Value)
                 .Concat(_contextItems.Select(c => c.Key + "=" + c.Value));
-            StringBuilder entry = new StringBuilder()
+            string entry = new StringBuilder()
                 .AppendLine("Message: " + message)
                 .AppendLine("Categories: " + string.Join(", ", names))
                 .AppendLine("Priority: " + priority)
@@ -220,10 +220,11 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
                 .AppendLine("Severity: " + severity)
                 .AppendLine("Title: " + title)
                 .AppendLine("Properties: " + string.Join(", ", items))
-                .AppendLine(new string('-', 40));
+                .AppendLine(new string('-', 40))
+                .ToString();
             foreach (LogListener listener in listeners)
             {
-                File.AppendAllText(listener.FileName, entry.ToString());
+                File.AppendAllText(listener.FileName, entry);
             }
         }
     }
