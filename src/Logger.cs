@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Practices.EnterpriseLibrary.Common.Configuration;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 
@@ -36,6 +37,10 @@ namespace Symenex.Logging
         /// it, so a configuration file added afterwards is not picked up until then.
         /// </summary>
         private static bool _configurationNotFound;
+        /// <summary>
+        /// The source that a file-made writer was created from; Reset releases both.
+        /// </summary>
+        private static FileConfigurationSource _configSource;
 
         /// <summary>
         /// Returns false rather than throwing while no writer has been resolved yet; a Write call
@@ -73,11 +78,19 @@ namespace Symenex.Logging
 
         /// <summary>
         /// Clears both the library's static writer and the not-found flag, so the next Write
-        /// repeats the whole lookup from the container and the files.
+        /// repeats the whole lookup from the container and the files. A writer made from a file
+        /// is disposed with its source; the library's Reset disposes the container's.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Reset()
         {
             Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Reset();
+            if (_configSource != null)
+            {
+                _logWriter.Dispose();
+                _configSource.Dispose();
+                _configSource = null;
+            }
             _configurationNotFound = false;
             _logWriter = null;
         }
@@ -85,8 +98,10 @@ namespace Symenex.Logging
         /// <summary>
         /// Resolves the shared writer at most once. It tries the container first, then the entry
         /// assembly's config, then the caller's config, then this assembly's config. Any exception
-        /// ends the search and marks the configuration as not found.
+        /// ends the search and marks the configuration as not found. Synchronized, so that writes
+        /// on several threads resolve one writer.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void GetWriter(string callingAssemblyLocation)
         {
             try
@@ -213,6 +228,11 @@ namespace Symenex.Logging
                                         }
                                     }
                                 }
+                            }
+
+                            if (_logWriter != null)
+                            {
+                                _configSource = fileCfgSrc;
                             }
                         }
                         catch (Exception)
