@@ -25,6 +25,10 @@ namespace Symenex.Logging
         private const TraceEventType DefaultSeverity = TraceEventType.Information;
 
         private Microsoft.Practices.EnterpriseLibrary.Logging.LogWriter _writer;
+        /// <summary>
+        /// The source that _writer was created from; Dispose releases both.
+        /// </summary>
+        private FileConfigurationSource _configSource;
         private readonly string _title;
         /// <summary>
         /// A shared empty array means "no categories", which avoids passing null to the library.
@@ -158,6 +162,11 @@ namespace Symenex.Logging
                         }
                     }
                 }
+
+                if (_writer != null)
+                {
+                    _configSource = fileCfgSrc;
+                }
             }
             catch (Exception)
             {
@@ -174,13 +183,14 @@ namespace Symenex.Logging
 
         /// <summary>
         /// The class does not implement IDisposable, so callers must invoke this explicitly.
-        /// Calling it twice passes the second call on to the library writer.
+        /// Calling it twice passes the second call on to the library writer and its source.
         /// </summary>
         public void Dispose()
         {
             if (_writer != null)
             {
                 _writer.Dispose();
+                _configSource.Dispose();
             }
         }
 
@@ -189,6 +199,7 @@ namespace Symenex.Logging
             if (disposing && (_writer != null))
             {
                 _writer.Dispose();
+                _configSource.Dispose();
             }
         }
 
