@@ -105,6 +105,10 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
         private readonly bool _tracingEnabled;
         private readonly string _defaultCategory;
         private readonly Dictionary<object, object> _contextItems = new Dictionary<object, object>();
+        /// <summary>
+        /// Appends from several threads at once overwrite each other, so all writers take turns.
+        /// </summary>
+        private static readonly object AppendLock = new object();
 
         internal LogWriter(XElement section, string folder)
         {
@@ -222,9 +226,12 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
                 .AppendLine("Properties: " + string.Join(", ", items))
                 .AppendLine(new string('-', 40))
                 .ToString();
-            foreach (LogListener listener in listeners)
+            lock (AppendLock)
             {
-                File.AppendAllText(listener.FileName, entry);
+                foreach (LogListener listener in listeners)
+                {
+                    File.AppendAllText(listener.FileName, entry);
+                }
             }
         }
     }
