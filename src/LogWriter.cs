@@ -278,7 +278,7 @@ namespace Symenex.Logging
 
                 // Goes through the string-category overload, so the title and defaults match the
                 // other writes.
-                Write(sb.ToString(), "Error");
+                Write(sb.ToString(), LOGCATEGORY.Error);
             }
         }
 
