@@ -169,7 +169,7 @@ namespace Symenex.Logging
                                 // assembly, so the same file is not read twice. This branch sits
                                 // inside the entry-assembly check, so it is skipped when there is
                                 // no entry assembly, as in some hosted processes.
-                                if ((fileCfgSrc == null) && (!String.IsNullOrEmpty(callingAssemblyLocation) && !callingAssemblyLocation.Equals(Assembly.GetEntryAssembly().Location)))
+                                if ((fileCfgSrc == null) && (!String.IsNullOrEmpty(callingAssemblyLocation) && !callingAssemblyLocation.Equals(assemblyEntry.Location)))
                                 {
                                     configLocation = callingAssemblyLocation + ".config";
                                     if (File.Exists(configLocation))
