@@ -65,7 +65,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
     }
 
     /// <summary>
-    /// A file listener: appends each entry it gets to its file, opening and closing it every time.
+    /// A file listener: LogWriter.Write appends each entry it gets to its file, opening and closing
+    /// it every time.
     /// </summary>
     public class LogListener
     {
